@@ -11,7 +11,7 @@ APP=$ROOT/src/CaldeDor
 
 dotnet build "$APP/CaldeDor.csproj" -nologo -v q
 
-if ! mysqladmin ping --silent 2>/dev/null; then
+if ! mysqladmin ping --silent >/dev/null 2>&1; then
   service mariadb start >/dev/null
 fi
 mysql < db/schema.sql
@@ -22,9 +22,17 @@ for f in "$RUN/fastcgi.pid" "$RUN/nginx.pid"; do
 done
 sleep 1
 
-# The INI file: ReadINI opens c:\MyKU.ini in the server's working folder.
-mkdir -p "$RUN/c:" "$RUN/tmp"
-cp "$APP/MyKU.ini" "$RUN/c:/MyKU.ini"
+# The INI file: ReadINI opens c:\MyKU.ini in the server's working folder. Its folders are absolute:
+# under Mono, MONO_IOMAP maps the backslashes of absolute paths only.
+mkdir -p "$RUN/c:" "$RUN/tmp" "$RUN/ku/dir" "$RUN/ku/err" "$RUN/ku/arx" "$RUN/ku/potv" "$RUN/ku/annul"
+cat >"$RUN/c:/MyKU.ini" <<INI
+[path]
+dir=$RUN/ku/dir\\
+err=$RUN/ku/err\\
+arx=$RUN/ku/arx\\
+potv=$RUN/ku/potv\\
+annul=$RUN/ku/annul\\
+INI
 ln -sfn "c:/MyKU.ini" "$RUN/c:\\MyKU.ini"
 
 cd "$RUN"
