@@ -573,6 +573,7 @@ namespace CaldeDor
         [WebMethod]
         public DataSet GetErrAndPotv(string ekod)
         {
+            if (ReadINI() == -1) return null;
             DS1 = new DataSet();
             return Get_ErrorFile_PotvLich(ekod);
         }
