@@ -8,7 +8,7 @@ namespace CaldeDor
     /// </summary>
     public class IniFile
     {
-        public string path;
+        string path;
 
         public IniFile(string INIPath)
         {
