@@ -21,8 +21,8 @@ namespace CaldeDor.Tests
         static readonly XNamespace Ns = "CaldeDor";
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
 
-        public static readonly string Url = Environment.GetEnvironmentVariable("CALDEDOR_URL")
-            ?? "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("CALDEDOR_PORT") ?? "8085") + "/Service1.asmx";
+        public static readonly string Url =
+            "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("CALDEDOR_PORT") ?? "8085") + "/Service1.asmx";
 
         public static readonly string Root = FindRoot();
 
