@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Helper
@@ -44,35 +45,30 @@ namespace MySql.Data.Helper
         public void Insert(string tableName, Dictionary<string, object> dic)
         {
             cmd.Parameters.Clear();
-            List<string> columns = new List<string>();
-            List<string> values = new List<string>();
-            foreach (KeyValuePair<string, object> kv in dic)
-            {
-                columns.Add("`" + kv.Key + "`");
-                values.Add("@v" + values.Count);
-                cmd.Parameters.AddWithValue(values[values.Count - 1], kv.Value);
-            }
-            cmd.CommandText = "insert into `" + tableName + "`(" + string.Join(",", columns) + ") values(" + string.Join(",", values) + ");";
+            List<string> values = AddParameters(dic, "v");
+            cmd.CommandText = "insert into `" + tableName + "`(" + string.Join(",", dic.Keys.Select(k => "`" + k + "`")) + ") values(" + string.Join(",", values) + ");";
             cmd.ExecuteNonQuery();
         }
 
         public void Update(string tableName, Dictionary<string, object> data, Dictionary<string, object> condition)
         {
             cmd.Parameters.Clear();
-            List<string> sets = new List<string>();
-            List<string> wheres = new List<string>();
-            foreach (KeyValuePair<string, object> kv in data)
-            {
-                sets.Add("`" + kv.Key + "`=@v" + sets.Count);
-                cmd.Parameters.AddWithValue("@v" + (sets.Count - 1), kv.Value);
-            }
-            foreach (KeyValuePair<string, object> kv in condition)
-            {
-                wheres.Add("`" + kv.Key + "`=@c" + wheres.Count);
-                cmd.Parameters.AddWithValue("@c" + (wheres.Count - 1), kv.Value);
-            }
+            IEnumerable<string> sets = data.Keys.Zip(AddParameters(data, "v"), (k, p) => "`" + k + "`=" + p);
+            IEnumerable<string> wheres = condition.Keys.Zip(AddParameters(condition, "c"), (k, p) => "`" + k + "`=" + p);
             cmd.CommandText = "update `" + tableName + "` set " + string.Join(",", sets) + " where " + string.Join(" and ", wheres) + ";";
             cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Adds a parameter for each value, named prefix and its position; returns their names.</summary>
+        List<string> AddParameters(Dictionary<string, object> dic, string prefix)
+        {
+            List<string> names = new List<string>();
+            foreach (object value in dic.Values)
+            {
+                names.Add("@" + prefix + names.Count);
+                cmd.Parameters.AddWithValue(names[names.Count - 1], value);
+            }
+            return names;
         }
 
         public long LastInsertRowId()
