@@ -96,8 +96,7 @@ namespace CaldeDor.Tests
         /// <summary>A folder of the service's INI file (key dir, err, arx, potv or annul), made when missing.</summary>
         public static string Folder(string key)
         {
-            string line = File.ReadAllLines(Path.Combine(Root, "run", "c:", "MyKU.ini")).First(l => l.StartsWith(key + "="));
-            string path = line.Substring(key.Length + 1).TrimEnd('\\').Replace('\\', '/');
+            string path = new IniFile(Path.Combine(Root, "run", "c:", "MyKU.ini")).IniReadValue("path", key).TrimEnd('\\').Replace('\\', '/');
             Directory.CreateDirectory(path);
             return path;
         }
