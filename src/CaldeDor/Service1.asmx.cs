@@ -121,7 +121,7 @@ namespace CaldeDor
         {
             string str, strFile;
             string strTemp = string.Empty;
-            strFile = Directory.GetCurrentDirectory() + "\\tmp.xml";
+            strFile = Directory.GetCurrentDirectory() + "\\tmp-" + Guid.NewGuid().ToString("N") + ".xml";
             FileStream fs = new FileStream(FileName, FileMode.Open);
             StreamReader sr = new StreamReader(fs);
             str = sr.ReadToEnd();

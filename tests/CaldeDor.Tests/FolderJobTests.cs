@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -25,10 +26,31 @@ namespace CaldeDor.Tests
         public void KU_VKU_upload_updates_the_kus_rows_it_names()
         {
             Service.Consul("replace into kus(id, status, add_info) values(801, '1', ''), (802, '1', ''), (803, '1', '')");
+
+            Assert.Equal("0", Service.Call("KU", "str", VkuUpload(801, 802), "tname", "VKU").Value);
+            Assert.Equal("7|Успешно принят на временный консульский учет!", Service.Consul("select concat_ws('|', status, add_info) from kus where id = 801"));
+            Assert.Equal("7", Service.Consul("select status from kus where id = 802"));
+            Assert.Equal("1", Service.Consul("select status from kus where id = 803"));
+        }
+
+        [Fact]
+        public void KU_VKU_uploads_at_the_same_time_all_update_their_rows()
+        {
+            Service.Consul("replace into kus(id, status, add_info) values(811, '1', '')");
+            string upload = VkuUpload(Enumerable.Range(811, 100).ToArray());
+
+            Task<string>[] calls = Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(
+                () => Service.Call("KU", "str", upload, "tname", "VKU").Value, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.All(calls, call => Assert.Equal("0", call.Result));
+            Assert.Equal("7", Service.Consul("select status from kus where id = 811"));
+        }
+
+        /// <summary>A VKU upload as clients send it: the XML of a DataSet naming kus ids, gzipped, in base64.</summary>
+        static string VkuUpload(params int[] ids)
+        {
             DataTable t = new DataTable("VKU");
             t.Columns.Add("id", typeof(int));
-            t.Rows.Add(801);
-            t.Rows.Add(802);
+            foreach (int id in ids) t.Rows.Add(id);
             DataSet ds = new DataSet();
             ds.Tables.Add(t);
             MemoryStream gz = new MemoryStream();
@@ -37,11 +59,7 @@ namespace CaldeDor.Tests
                 byte[] xml = Encoding.UTF8.GetBytes(ds.GetXml());
                 zip.Write(xml, 0, xml.Length);
             }
-
-            Assert.Equal("0", Service.Call("KU", "str", Convert.ToBase64String(gz.ToArray()), "tname", "VKU").Value);
-            Assert.Equal("7|Успешно принят на временный консульский учет!", Service.Consul("select concat_ws('|', status, add_info) from kus where id = 801"));
-            Assert.Equal("7", Service.Consul("select status from kus where id = 802"));
-            Assert.Equal("1", Service.Consul("select status from kus where id = 803"));
+            return Convert.ToBase64String(gz.ToArray());
         }
 
         [Fact]
