@@ -75,7 +75,7 @@ namespace CaldeDor
 
             try
             {
-                string filePath = pathDir + tname + "-" + Guid.NewGuid().ToString("N") + ".xml";
+                string filePath = InFolder(pathDir, pathDir + tname + "-" + Guid.NewGuid().ToString("N") + ".xml");
                 FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 byte[] arrByte = System.Text.Encoding.UTF8.GetBytes(str);
                 fs.Write(arrByte, 0, arrByte.Length);
@@ -167,7 +167,7 @@ namespace CaldeDor
 
             foreach (DataRow dr in DT.Rows)
             {
-                path = pathUpDate + dr["FileName"];
+                path = InFolder(pathUpDate, pathUpDate + dr["FileName"]);
                 if (File.Exists(path))
                 {
                     fileVers = FileVersionInfo.GetVersionInfo(path).ProductVersion;
@@ -203,7 +203,7 @@ namespace CaldeDor
 
             foreach (DataRow dr in DT1.Rows)
             {
-                path = pathUpDate + dr["FileName"].ToString();
+                path = InFolder(pathUpDate, pathUpDate + dr["FileName"].ToString());
                 if (File.Exists(path))
                 {
                     DateTime dt = File.GetLastWriteTimeUtc(path);
@@ -646,6 +646,8 @@ namespace CaldeDor
             CheckAndCreate(pathArxErrors);
             try
             {
+                InFolder(pathErr, pathErr + emb_kod);
+                InFolder(pathPotv, pathPotv + emb_kod);
                 string fileMask = emb_kod + ".???*.xml";
                 string[] FileList = Directory.GetFiles(pathErr, fileMask);
                 dtb.Clear();
@@ -707,6 +709,16 @@ namespace CaldeDor
                     MessageBox.Show(ex.Message);
                 }
             }
+        }
+
+        /// <summary>Returns path if it lies inside folder, else throws: a client's name may not lead out of its folder.</summary>
+        private static string InFolder(string folder, string path)
+        {
+            char sep = Path.DirectorySeparatorChar;
+            string root = Path.GetFullPath(folder.Replace('\\', sep)).TrimEnd(sep) + sep;
+            if (!Path.GetFullPath(path.Replace('\\', sep)).StartsWith(root, StringComparison.Ordinal))
+                throw new UnauthorizedAccessException(path + " lies outside " + folder);
+            return path;
         }
 
         private static string ByteArrayToString(byte[] b)
