@@ -353,9 +353,15 @@ namespace CaldeDor
             connection = new MySqlConnection(connectstr1);
             MySqlCommand comm = connection.CreateCommand();
             comm.CommandText = str;
-            connection.Open();
-            comm.ExecuteNonQuery();
-            connection.Close();
+            try
+            {
+                connection.Open();
+                comm.ExecuteNonQuery();
+            }
+            finally
+            {
+                connection.Close();
+            }
         }
 
         private static string SafeIdList(string str_id)
@@ -706,7 +712,7 @@ namespace CaldeDor
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message);
+                    throw new Exception(ex.Message);
                 }
             }
         }
@@ -872,7 +878,7 @@ namespace CaldeDor
                 MySqlCommandBuilder commandBuilder = new MySqlCommandBuilder(dataAdapter);
                 dataAdapter.UpdateCommand = commandBuilder.GetUpdateCommand();
                 sql_con.Open();
-                dataAdapter.Update(dtb);
+                numberOfRowsUpdated = dataAdapter.Update(dtb);
             }
             catch (Exception ex)
             {
