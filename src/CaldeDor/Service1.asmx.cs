@@ -87,7 +87,7 @@ namespace CaldeDor
                 }
                 else
                 {
-                    if ((filePath).IndexOf("VKU") != -1)
+                    if (filePath.IndexOf("VKU") != -1)
                     {
                         DataSet ds = Read_File(filePath);
 
@@ -219,7 +219,7 @@ namespace CaldeDor
                         fileBin.Close();
                         dc["File"] = fileContent;
 
-                        DT.Rows.Add((DataRow)dc);
+                        DT.Rows.Add(dc);
                     }
                 }
             }
@@ -780,7 +780,7 @@ namespace CaldeDor
             System.Text.StringBuilder s = new System.Text.StringBuilder();
             foreach (byte b in bs)
             {
-                s.Append(b.ToString("x2").ToString());
+                s.Append(b.ToString("x2"));
             }
             return s.ToString();
         }
