@@ -56,8 +56,8 @@ namespace CaldeDor
         public DirectoryInfo dir = null;
         public string ZipFileName = string.Empty;
 
-        public string connectstr = ConfigurationManager.ConnectionStrings["MySQLConsulConnString"].ConnectionString;
-        public string connectstr1 = ConfigurationManager.ConnectionStrings["MySQLWebMailConnString"].ConnectionString;
+        public string connectstrConsul = ConfigurationManager.ConnectionStrings["MySQLConsulConnString"].ConnectionString;
+        public string connectstrWebMail = ConfigurationManager.ConnectionStrings["MySQLWebMailConnString"].ConnectionString;
 
         [WebMethod]
         public string HW(string in_text)
@@ -233,7 +233,7 @@ namespace CaldeDor
 
             if (ReadINI() == -1) return "-1";
 
-            connection = new MySqlConnection(connectstr1);
+            connection = new MySqlConnection(connectstrWebMail);
             dataAdapter = new MySqlDataAdapter("", connection);
             dataAdapter.SelectCommand.CommandText = "select password from users where name=@name";
             dataAdapter.SelectCommand.Parameters.AddWithValue("@name", name);
@@ -288,7 +288,7 @@ namespace CaldeDor
         {
             ReadINI();
 
-            connection = new MySqlConnection(connectstr1);
+            connection = new MySqlConnection(connectstrWebMail);
 
             dataAdapter = new MySqlDataAdapter("", connection);
             dataAdapter.SelectCommand.CommandText = "select password from users where name=@name";
@@ -307,7 +307,7 @@ namespace CaldeDor
             string str = "select id,filename from Pochta where id in (" + SafeIdList(str_id) + ")";
             try
             {
-                connection = new MySqlConnection(connectstr1);
+                connection = new MySqlConnection(connectstrWebMail);
                 dataAdapter = new MySqlDataAdapter("", connection);
                 dataAdapter.SelectCommand.CommandText = str;
                 dataSet.Tables.Clear();
@@ -350,7 +350,7 @@ namespace CaldeDor
         public void WM_Update(string str_id)
         {
             string str = "update Pochta set status = 1 where id in (" + SafeIdList(str_id) + ")";
-            connection = new MySqlConnection(connectstr1);
+            connection = new MySqlConnection(connectstrWebMail);
             MySqlCommand comm = connection.CreateCommand();
             comm.CommandText = str;
             try
@@ -380,7 +380,7 @@ namespace CaldeDor
         {
             try
             {
-                connection = new MySqlConnection(connectstr);
+                connection = new MySqlConnection(connectstrConsul);
                 dataAdapter = new MySqlDataAdapter("", connection);
                 dataAdapter.SelectCommand.CommandText = Query;
                 dataSet.Tables.Clear();
@@ -439,7 +439,7 @@ namespace CaldeDor
         {
             try
             {
-                connection = new MySqlConnection(connectstr1);
+                connection = new MySqlConnection(connectstrWebMail);
                 dataAdapter = new MySqlDataAdapter("", connection);
                 dataAdapter.SelectCommand.CommandText = "select password from users where name=@name";
                 dataAdapter.SelectCommand.Parameters.AddWithValue("@name", str);
@@ -470,7 +470,7 @@ namespace CaldeDor
         {
             try
             {
-                connection = new MySqlConnection(connectstr1);
+                connection = new MySqlConnection(connectstrWebMail);
                 dataAdapter = new MySqlDataAdapter("", connection);
                 dataAdapter.SelectCommand.CommandText = Query;
                 dataSet.Tables.Clear();
@@ -558,7 +558,7 @@ namespace CaldeDor
             string rez = "0";
             try
             {
-                connection = new MySqlConnection(connectstr);
+                connection = new MySqlConnection(connectstrConsul);
                 MySqlCommand comm = connection.CreateCommand();
                 comm.CommandText = "Update anketa_new set p_status ='" + kod + "' where p_id='" + id + "'";
                 connection.Open();
@@ -615,7 +615,7 @@ namespace CaldeDor
         {
             string rez = "-1";
             
-            sql_con = new MySqlConnection(connectstr);
+            sql_con = new MySqlConnection(connectstrConsul);
             using (MySqlCommand sql_cmd = new MySqlCommand())
             {
                 sql_cmd.Connection = sql_con;
@@ -787,7 +787,7 @@ namespace CaldeDor
 
         public void SetConnection()
         {
-            sql_con = new MySqlConnection(connectstr1);
+            sql_con = new MySqlConnection(connectstrWebMail);
         }
 
         public DataTable Select(string query)
