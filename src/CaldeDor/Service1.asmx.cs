@@ -96,12 +96,12 @@ namespace CaldeDor
                         foreach (DataRow dr in DT.Rows)
                         {
                             Dictionary<string, object> dic = new Dictionary<string, object>();
-                            Dictionary<string, object> dicC = new Dictionary<string, object>();
+                            Dictionary<string, object> dicCondition = new Dictionary<string, object>();
 
                             dic["status"] = "7";
                             dic["add_info"] = "Успешно принят на временный консульский учет!";
-                            dicC["id"] = dr["id"];
-                            rez = UpdateKus(dic, dicC);
+                            dicCondition["id"] = dr["id"];
+                            rez = UpdateKus(dic, dicCondition);
                         }
                     }
                     else
@@ -240,8 +240,8 @@ namespace CaldeDor
             dataSet.Tables.Clear();
             dataAdapter.Fill(dataSet);
             if (dataSet.Tables[0].Rows.Count == 0) return "Фойдаланувчи" + name + " топилмади!";
-            string y = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
-            if (y != secr) return name + " фойдаланувчисига рухсат ёпилган";
+            string hash = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
+            if (hash != secr) return name + " фойдаланувчисига рухсат ёпилган";
 
             try
             {
@@ -296,8 +296,8 @@ namespace CaldeDor
             dataSet.Tables.Clear();
             dataAdapter.Fill(dataSet);
             if (dataSet.Tables[0].Rows.Count == 0) return null; //2 - нет такого пользователя в базе
-            string y = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
-            if (y != secr) return null;
+            string hash = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
+            if (hash != secr) return null;
 
             DT = new DataTable("data");
             DT.Columns.Add(new DataColumn("Id", System.Type.GetType("System.Int32")));
@@ -446,8 +446,8 @@ namespace CaldeDor
                 dataSet.Tables.Clear();
                 dataAdapter.Fill(dataSet);
                 if (dataSet.Tables[0].Rows.Count == 0) return null;
-                string y = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
-                if (y != str1) return null;
+                string hash = GetMD5Hash(dataSet.Tables[0].Rows[0]["password"].ToString());
+                if (hash != str1) return null;
                 dataAdapter.SelectCommand.Parameters.Clear();
                 dataAdapter.SelectCommand.CommandText = Query;
                 dataSet.Tables.Clear();
@@ -589,7 +589,7 @@ namespace CaldeDor
         {
             string rez = "0";
             Dictionary<string, object> dic = new Dictionary<string, object>();
-            Dictionary<string, object> dicC = new Dictionary<string, object>();
+            Dictionary<string, object> dicCondition = new Dictionary<string, object>();
 
             if (kod == 9)
             {
@@ -606,12 +606,12 @@ namespace CaldeDor
                 dic["status"] = "8";
                 dic["add_info"] = "Удален консулом";
             }
-            dicC["id"] = id;
-            rez = UpdateKus(dic, dicC);
+            dicCondition["id"] = id;
+            rez = UpdateKus(dic, dicCondition);
             return rez;
         }
 
-        private string UpdateKus(Dictionary<string, object> dic, Dictionary<string, object> dicC)
+        private string UpdateKus(Dictionary<string, object> dic, Dictionary<string, object> dicCondition)
         {
             string rez = "-1";
             
@@ -625,7 +625,7 @@ namespace CaldeDor
                 helper.BeginTransaction();
                 try
                 {
-                    helper.Update("kus", dic, dicC);
+                    helper.Update("kus", dic, dicCondition);
                     helper.Commit();
                     rez = "0";
                 }
